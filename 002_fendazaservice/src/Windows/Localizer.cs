@@ -1,0 +1,13 @@
+using velrevia.Core;
+using static System.Windows.Forms.VisualStyles.VisualStyleElement;
+
+namespace fendazaservice.Windows
+{
+    public class Localizer : ILocalizer
+    {
+        public string GetLocalizedString(string key)
+        {
+            return System.Windows.Application.Current.TryFindResource(key) as string ?? key;
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using System.Diagnostics;
+using velrevia.Core;
+using fendazaservice.Windows;
+
+namespace fendazaservice.Windows;
+
+internal class WindowsFileManager : IFileManager
+{
+    public void OpenInEditor(string path)
+    {
+        Process.Start("notepad.exe", path);
+    }
+
+    public string ProvidePath(string filename)
+        => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, filename);
+}
