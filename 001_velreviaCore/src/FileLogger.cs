@@ -129,7 +129,7 @@ namespace velrevia.Core
             }
         }
 
-        public void SetInterceptor(Action interceptor)
+        public void SetInterceptor(Action? interceptor)
         {
             this.interceptor = interceptor;
         }

@@ -1,0 +1,7 @@
+namespace velrevia.Core
+{
+    public interface ILocalizer
+    {
+        string GetLocalizedString(string key);
+    }
+}
