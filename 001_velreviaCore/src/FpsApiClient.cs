@@ -33,6 +33,14 @@ namespace velrevia.Core
 
         private static ILogger logger = di.FpsComponent.FpsModule.Logger;
 
+        // FENDAZA_API_URL (one base address, or several separated by ';'), read on each call, takes
+        // the place of https:// and each fallback domain.
+        private static string[] BaseAddresses() =>
+            Environment.GetEnvironmentVariable("FENDAZA_API_URL")?
+                .Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                .Select(address => address.TrimEnd('/')).ToArray()
+            ?? FallbackDomains.Select(domain => $"https://{domain}").ToArray();
+
         public static string ExtractPath(string fullUrl)
         {
             var uri = new Uri(fullUrl);
@@ -45,11 +53,11 @@ namespace velrevia.Core
         {
             HttpResponseMessage? lastResponse = null;
 
-            foreach (var domain in FallbackDomains)
+            foreach (var domain in BaseAddresses())
             {
                 try
                 {
-                    var url = $"https://{domain}{path}";
+                    var url = $"{domain}{path}";
                     logger.LogMessage($"Trying {domain}...");
 
                     using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(timeoutPerDomainSeconds));
@@ -115,11 +123,11 @@ namespace velrevia.Core
             // come from the anonymous type.
             var dto = new { ip = serverIp, result = connectionResult };
 
-            foreach (var domain in FallbackDomains)
+            foreach (var domain in BaseAddresses())
             {
                 try
                 {
-                    var url = $"https://{domain}/api/server-error";
+                    var url = $"{domain}/api/server-error";
                     var content = new StringContent(
                         JsonConvert.SerializeObject(dto),
                         Encoding.UTF8,

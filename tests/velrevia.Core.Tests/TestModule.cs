@@ -1,3 +1,7 @@
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.AspNetCore.Builder;
+using ServiceHost;
 using velrevia.Core.di;
 
 // FpsComponent.FpsModule and FENDAZA_API_URL are process-wide, so the tests run one at a time.
@@ -7,7 +11,8 @@ namespace velrevia.Core.Tests
 {
     /// <summary>
     /// Builds FpsModule as App.OnStartup does, with the real FileLogger and recording fakes of
-    /// what the app hands in, all files kept in a fresh temporary folder.
+    /// what the app hands in, all files kept in a fresh temporary folder. FENDAZA_API_URL points at
+    /// a loopback address that refuses, until StartServiceHost points it at the stand-in.
     /// </summary>
     public sealed class TestModule : IDisposable
     {
@@ -15,17 +20,44 @@ namespace velrevia.Core.Tests
         public FakeFileManager Files { get; }
         public FakeSystemSettings SystemSettings { get; } = new();
         public FileLogger Logger { get; }
+        public string ApiData => Path.Combine(Folder, "api");
+        private WebApplication? serviceHost;
 
         public TestModule()
         {
             Files = new FakeFileManager(Folder);
             Logger = new FileLogger(Files);
             FpsComponent.FpsModule = new FpsModule(Files, SystemSettings, Logger, new KeyLocalizer());
+            Environment.SetEnvironmentVariable("FENDAZA_API_URL", RefusingAddress());
+            Directory.CreateDirectory(Path.Combine(ApiData, "keys"));
+        }
+
+        // Starts stubs/ServiceHost on a free loopback port with its data in ApiData, and gives its address.
+        public string StartServiceHost()
+        {
+            serviceHost = ServiceHostApp.Start(ApiData);
+            string address = serviceHost.Urls.First();
+            Environment.SetEnvironmentVariable("FENDAZA_API_URL", address);
+            return address;
+        }
+
+        // A loopback port that was free a moment ago, so a connection to it is refused.
+        public static string RefusingAddress()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return $"http://127.0.0.1:{port}";
         }
 
         public string Log => Logger.LoadLogFile();
 
-        public void Dispose() => Directory.Delete(Folder, recursive: true);
+        public void Dispose()
+        {
+            serviceHost?.DisposeAsync().AsTask().Wait();
+            Directory.Delete(Folder, recursive: true);
+        }
     }
 
     public class FakeFileManager(string folder) : IFileManager
