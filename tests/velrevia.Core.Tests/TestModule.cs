@@ -41,15 +41,17 @@ namespace velrevia.Core.Tests
             return address;
         }
 
-        // A loopback port that was free a moment ago, so a connection to it is refused.
-        public static string RefusingAddress()
+        // A loopback port that was free a moment ago, so nothing answers on it.
+        public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            return $"http://127.0.0.1:{port}";
+            return port;
         }
+
+        public static string RefusingAddress() => $"http://127.0.0.1:{FreePort()}";
 
         public string Log => Logger.LoadLogFile();
 
@@ -79,6 +81,14 @@ namespace velrevia.Core.Tests
         public void SetSystemProxy(bool enable, int port) => Calls.Add($"system {enable} {port}");
         public void SetPacProxy(bool enable, int port) => Calls.Add($"pac {enable} {port}");
         public void SetStartup(bool enable) => Calls.Add($"startup {enable}");
+    }
+
+    // Records the toasts the tray window would show.
+    public class RecordingUi : IUiCallbacks
+    {
+        public List<(string Message, int Status)> Toasts { get; } = new();
+        public void ShowToast(string message, int status) => Toasts.Add((message, status));
+        public void OnSettingsSaved() { }
     }
 
     // The key stands for its text, so a test reads which message was shown.
