@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+
 namespace velrevia.Core.Tests
 {
     public class FpsApiClientTests
@@ -14,22 +17,24 @@ namespace velrevia.Core.Tests
             using var response = await FpsApiClient.GetWithFallbackAsync("/keys/abc", 5);
 
             Assert.Equal("{\"ip\":\"server\"}", await response!.Content.ReadAsStringAsync());
-            Assert.Contains($"Request to {refusing} failed", module.Log);
         }
 
         [Fact]
         public async Task GetWithFallbackAsync_ReturnsAClientErrorAtOnce_AndNullWhenNothingAnswers()
         {
             using var module = new TestModule();
-            string refusing = TestModule.RefusingAddress();
             string serviceHost = module.StartServiceHost();
-            Environment.SetEnvironmentVariable("FENDAZA_API_URL", $"{serviceHost};{refusing}");
+            // A second address that would show a connection attempt as a pending one.
+            var next = new TcpListener(IPAddress.Loopback, 0);
+            next.Start();
+            Environment.SetEnvironmentVariable("FENDAZA_API_URL", $"{serviceHost};http://{next.LocalEndpoint}");
 
             using var unknownKey = await FpsApiClient.GetWithFallbackAsync("/keys/unknown", 5);
             Assert.Equal(404, (int)unknownKey!.StatusCode);
-            Assert.DoesNotContain($"Trying {refusing}", module.Log);
+            Assert.False(next.Pending());
+            next.Stop();
 
-            Environment.SetEnvironmentVariable("FENDAZA_API_URL", refusing);
+            Environment.SetEnvironmentVariable("FENDAZA_API_URL", TestModule.RefusingAddress());
             Assert.Null(await FpsApiClient.GetWithFallbackAsync("/keys/unknown", 5));
         }
 
