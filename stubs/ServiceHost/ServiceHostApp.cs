@@ -3,7 +3,8 @@
 //   POST /api/server-error             records {"ip","result"}: a line in server-errors.log and on the console
 //   GET  /api/update                   compares appBuild in the User-Agent with the number in latest-build
 //   GET  /download/fendazaservice.zip  serves fendazaservice.zip of the data folder
-// Command line: ServiceHost [--port 5080] [data folder]; tests call Start in-process.
+// Command line: ServiceHost [--port 5080] [data folder, by default ./data, which dotnet run takes from
+// this project's folder]; tests call Start in-process.
 using System.Text.Json;
 using System.Text.RegularExpressions;
 

@@ -7,13 +7,15 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Json;
 
-string config = File.ReadAllText(args[Array.IndexOf(args, "--config") + 1]);
+string configPath = args[Array.IndexOf(args, "--config") + 1];
+string serverIp = JsonDocument.Parse(File.ReadAllText(configPath)).RootElement.GetProperty("ip").GetString()!;
 int port = int.Parse(args[Array.IndexOf(args, "--port") + 1]);
 
 var listener = new TcpListener(IPAddress.Loopback, port);
 listener.Start();
-Console.WriteLine($"fendazalocalserver on 127.0.0.1:{port}, config: {config}");
+Console.WriteLine($"fendazalocalserver on 127.0.0.1:{port}, key of server {serverIp} from {configPath}; relaying directly");
 while (true)
     _ = Serve(await listener.AcceptTcpClientAsync(), port);
 
