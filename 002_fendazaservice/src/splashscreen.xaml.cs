@@ -38,6 +38,13 @@ public partial class SplashScreen : Window, IUpdaterCallback
     private ILogger logger = FpsComponent.FpsModule.Logger;
     private ILocalizer Localizer = FpsComponent.FpsModule.Localizer;
 
+    // Opened from the settings window's version link; onExit runs before a downloaded update installs.
+    public static void ShowUpdateCheck(Action onExit)
+    {
+        UpdateCallback = onExit;
+        new SplashScreen().Show();
+    }
+
     public SplashScreen()
     {
         InitializeComponent();

@@ -10,6 +10,7 @@ namespace fendazaservice.Styles
     {
         public InfoBadge()
         {
+            InitializeComponent();
         }
     }
 }
