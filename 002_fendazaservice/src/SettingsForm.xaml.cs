@@ -660,8 +660,9 @@ namespace fendazaservice
                 return;
             if (host.ExtentWidth <= host.ViewportWidth)
                 return;
-            // The raw delta is added to the offset: one notch of +120 moves the view 120 units.
-            host.ScrollToHorizontalOffset(host.HorizontalOffset + e.Delta);
+            // The raw delta is taken from the offset: one notch away (+120) moves the view 120 units
+            // toward the start, as the wheel scrolls up.
+            host.ScrollToHorizontalOffset(host.HorizontalOffset - e.Delta);
             e.Handled = true;
         }
 

@@ -115,7 +115,7 @@ public partial class SplashScreen : Window, IUpdaterCallback
             UseShellExecute = true
         };
         Process.Start(processStartInfo);
-        System.Windows.Forms.Application.Exit();
+        Application.Current.Shutdown();
     }
 
     void IUpdaterCallback.OnDownloadProgress(long downloadedBytes, long totalBytes)

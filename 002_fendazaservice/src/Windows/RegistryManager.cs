@@ -61,7 +61,7 @@ namespace fendazaservice.Windows
 
         public void SetStartup(bool enable)
         {
-            RegistryKey? key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
+            using RegistryKey? key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
             if (key == null) return;
 
             if (enable)
