@@ -123,7 +123,7 @@ namespace fendazaservice
             logTextBox.Text = logger.LoadLogFile(1000);
         }
 
-        private void OnDiagnisticsCompleted()
+        private void OnDiagnosticsCompleted()
         {
             // Invoke is synchronous: the calling thread waits until the UI thread has re-enabled
             // the button.
@@ -352,7 +352,7 @@ namespace fendazaservice
             btnDiagnostics.IsEnabled = false;
             // The button stays disabled until the completion callback re-enables it, which blocks
             // overlapping runs.
-            fendazaManager.TraceRoute(OnDiagnisticsCompleted);
+            fendazaManager.TraceRoute(OnDiagnosticsCompleted);
         }
 
         private void btnSave_Click(object sender, RoutedEventArgs e)

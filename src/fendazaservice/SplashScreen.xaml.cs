@@ -1,9 +1,7 @@
 using System.Windows;
 using System.Windows.Threading;
 using System.IO;
-using System.Security.Policy;
 using System.Diagnostics;
-using System.Windows.Shapes;
 using System.Windows.Controls;
 using Label = System.Windows.Controls.Label;
 using Application = System.Windows.Application;
@@ -18,7 +16,6 @@ using FontFamily = System.Windows.Media.FontFamily;
 using Image = System.Windows.Controls.Image;
 using MessageBox = System.Windows.MessageBox;
 using Path = System.IO.Path;
-using System.Net.Sockets;
 using System.Net.Http;
 using System.Windows.Forms;
 using System.Diagnostics.Metrics;
@@ -129,7 +126,7 @@ public partial class SplashScreen : Window, IUpdaterCallback
             LoadingBar.Value = 90;
         }
         else
-            LoadingBar.Value = (int)(downloadedBytes * 100 / totalBytes);
+            LoadingBar.Value = downloadedBytes * 100 / totalBytes;
         ProgressText.Text = $"{Localizer.GetLocalizedString("LoadingUpdate")}  {LoadingBar.Value}%";
     }
 

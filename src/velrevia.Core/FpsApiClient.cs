@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
-using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -43,8 +42,7 @@ namespace velrevia.Core
 
         public static string ExtractPath(string fullUrl)
         {
-            var uri = new Uri(fullUrl);
-            return uri.AbsolutePath;
+            return new Uri(fullUrl).AbsolutePath;
         }
 
         public static async Task<HttpResponseMessage?> GetWithFallbackAsync(

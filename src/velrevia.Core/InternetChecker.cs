@@ -12,7 +12,7 @@ namespace velrevia.Core
     public class InternetChecker
     {
         private string[] hosts = ["https://ya.ru", "https://google.com"];
-        private ILogger logger = di.FpsComponent.FpsModule.Logger;
+        private ILogger logger = FpsComponent.FpsModule.Logger;
 
         // Shared, direct (no system proxy) client for reachability checks;
         // a static shared handler reuses keep-alive connections.
@@ -47,8 +47,7 @@ namespace velrevia.Core
         {
             foreach (var host in hosts)
             {
-                var result = await IsHostReachableAsync(host, settings, ip);
-                if (result)
+                if (await IsHostReachableAsync(host, settings, ip))
                 {
                     return true;
                 }
@@ -106,7 +105,7 @@ namespace velrevia.Core
             }
         }
 
-        public void TraceRoute(string ip, Action onDiagnisticsCompleted)
+        public void TraceRoute(string ip, Action onDiagnosticsCompleted)
         {
             new Thread(() =>
             {
@@ -115,7 +114,7 @@ namespace velrevia.Core
                 if (Uri.CheckHostName(ip) == UriHostNameType.Unknown)
                 {
                     logger.LogMessage($"Invalid trace target: {ip}");
-                    onDiagnisticsCompleted();
+                    onDiagnosticsCompleted();
                     return;
                 }
 
@@ -171,7 +170,7 @@ namespace velrevia.Core
                 {
                     // Runs in every case, including process start failure, so the caller is always
                     // notified exactly once.
-                    onDiagnisticsCompleted();
+                    onDiagnosticsCompleted();
                 }
             })
             { IsBackground = true }.Start();

@@ -1,5 +1,4 @@
 using velrevia.Core;
-using static System.Windows.Forms.VisualStyles.VisualStyleElement;
 
 namespace fendazaservice.Windows
 {

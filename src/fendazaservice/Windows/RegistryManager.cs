@@ -2,7 +2,6 @@ using velrevia.Core;
 using System;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
-using fendazaservice.Windows;
 
 namespace fendazaservice.Windows
 {
@@ -36,8 +35,7 @@ namespace fendazaservice.Windows
 
         public void SetPacProxy(bool enable, int port)
         {
-            var uriBuilder = new Uri($"http://127.0.0.1:{port}/fps.pac/");
-            string pacUrl = uriBuilder.AbsoluteUri;
+            string pacUrl = new Uri($"http://127.0.0.1:{port}/fps.pac/").AbsoluteUri;
 
             using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings", true))
             {

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO;
 using velrevia.Core;
-using fendazaservice.Windows;
 
 namespace fendazaservice.Windows;
 
